@@ -1,0 +1,87 @@
+using System;
+using System.IO;
+using System.Linq;
+using VallaLio.Business.Spec.Data.Context;
+using VallaLio.Business.Spec.Domain.SpecContext;
+using VallaLio.Business.Spec.Service.SpecContext;
+using VallaLio.Seed.NLayer.Data;
+using Xunit;
+
+namespace Spec.Tests
+{
+    public class ServiceTests
+    {
+        private readonly string db = "Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
+
+        private SpecificationApplicationService NewService() => new SpecificationApplicationService { SpecCtx = new SpecContext(db) };
+
+        [Fact]
+        public void DomainsAreStoredUpdatedAndDeactivated()
+        {
+            var service = NewService();
+            var added = service.AddSpecificationDomain(new SpecificationDomainDto { Code = "D1", Query = "SELECT {TOPX}* FROM T WHERE 1=1" });
+            service.UpdateSpecificationDomain(new SpecificationDomainDto { Id = added.Id, Code = "D2", Query = "Q" });
+            Assert.True(service.DeactivateSpecificationDomain(added));
+
+            var read = NewService();
+            var stored = read.GetSpecificationDomain(added.Id);
+            Assert.Equal(("D2", "Q"), (stored.Code, stored.Query));
+            Assert.NotNull(stored.DesactivatedDate);
+            Assert.Equal(added.Id, read.GetSpecificationDomains("D2").Single().Id);
+            Assert.Null(read.GetSpecificationDomain(added.Id + 1));
+        }
+
+        [Fact]
+        public void TemplateListsItsAttributesAndAttributeIsDeactivatedByUpdate()
+        {
+            var service = NewService();
+            var template = service.AddSpecificationTemplate(new SpecificationTemplateDto { Code = "T", Constraint = "C {INCLUDE} ({A})" });
+            var a = service.AddSpecificationAttribute(new SpecificationAttributeDto { Name = "A", SpecTemplateId = template.Id });
+            var b = service.AddSpecificationAttribute(new SpecificationAttributeDto { Name = "B", SpecTemplateId = template.Id });
+            b.DesactivatedDate = new DateTime(2026, 1, 2);
+            service.UpdateSpecificationAttribute(b);
+            service.UpdateSpecificationTemplate(new SpecificationTemplateDto { Id = template.Id, Code = "T2", Constraint = "C" });
+
+            var read = NewService();
+            var stored = read.GetSpecificationTemplates("T2").Single();
+            Assert.Equal(new[] { ("A", (DateTime?)null), ("B", new DateTime(2026, 1, 2)) }, stored.SpecAttributes.OrderBy(x => x.Name).Select(x => (x.Name, x.DesactivatedDate)));
+            Assert.Equal("A", read.GetSpecificationAttribute(a.Id).Name);
+            Assert.Equal(b.Id, read.GetSpecificationAttributes("B").Single().Id);
+            Assert.Equal(2, read.CountSpecificationAttribute(new FilterInfo { FieldName = "SpecTemplateId", Value = template.Id.ToString() }));
+            Assert.True(read.DeactivateSpecificationTemplate(stored));
+            Assert.NotNull(read.GetSpecificationTemplate(template.Id).DesactivatedDate);
+        }
+
+        [Fact]
+        public void QueryFiltersSortsAndPages()
+        {
+            var service = NewService();
+            foreach (var (code, query) in new[] { ("B", "1"), ("A", "2"), ("B", "3"), ("C", "4") })
+            {
+                service.AddSpecificationDomain(new SpecificationDomainDto { Code = code, Query = query });
+            }
+            var sort = new[] { new SortInfo { FieldName = "Code", Descending = true }, new SortInfo { FieldName = "Query" } };
+
+            Assert.Equal(new[] { "C", "B" }, service.QuerySpecificationDomain(0, 2, sort, null).Select(x => x.Code));
+            Assert.Equal(new[] { "3", "2" }, service.QuerySpecificationDomain(1, 2, sort, null).Select(x => x.Query));
+            Assert.Equal(new[] { "4" }, service.QuerySpecificationDomain(1, 3, null, null).Select(x => x.Query));
+            var byCode = new FilterInfo { FieldName = "Code", Value = "B" };
+            Assert.Equal(new[] { "1", "3" }, service.QuerySpecificationDomain(0, 5, null, byCode).Select(x => x.Query));
+            Assert.Equal(2, service.CountSpecificationDomain(byCode));
+            Assert.Equal(1, service.CountSpecificationDomain(new FilterInfo { FieldName = "Id", Value = "4" }));
+            Assert.Equal(4, service.CountSpecificationDomain(null));
+            Assert.Equal(0, service.CountSpecificationTemplate(null));
+        }
+
+        [Fact]
+        public void UpdateOfMissingIdThrowsAndDeactivateAnswersFalse()
+        {
+            var service = NewService();
+            Assert.Contains("not stored", Assert.Throws<Exception>(() => service.UpdateSpecificationDomain(new SpecificationDomainDto { Id = 9 })).Message);
+            Assert.Throws<Exception>(() => service.UpdateSpecificationTemplate(new SpecificationTemplateDto { Id = 9 }));
+            Assert.Throws<Exception>(() => service.UpdateSpecificationAttribute(new SpecificationAttributeDto { Id = 9 }));
+            Assert.False(service.DeactivateSpecificationDomain(new SpecificationDomainDto { Id = 9 }));
+            Assert.False(service.DeactivateSpecificationTemplate(new SpecificationTemplateDto { Id = 9 }));
+        }
+    }
+}
