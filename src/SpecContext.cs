@@ -32,7 +32,7 @@ namespace VallaLio.Business.Spec.Data.Context
             {
                 i.HasOne(x => x.SpecInstanceLeft).WithMany();
                 i.HasOne(x => x.SpecInstanceRight).WithMany();
-                i.OwnsMany(x => x.SpecInstanceAttributeValues);
+                i.OwnsMany(x => x.SpecInstanceAttributeValues, v => v.HasKey("Id"));
             });
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using VallaLio.Business.Spec.Data.Context;
@@ -14,6 +15,25 @@ namespace Spec.Tests
         private readonly string db = "Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
 
         private SpecificationApplicationService NewService() => new SpecificationApplicationService { SpecCtx = new SpecContext(db) };
+
+        private (SpecificationSelectorDto, SpecificationInstanceDto, SpecificationInstanceDto) Store(SpecificationApplicationService service)
+        {
+            var domain = service.AddSpecificationDomain(new SpecificationDomainDto { Code = "D", Query = "SELECT {TOPX}* FROM Sales WHERE 1=1" });
+            var template = service.AddSpecificationTemplate(new SpecificationTemplateDto { Code = "T", Constraint = "Region {INCLUDE} ({Regions}) {Year}" });
+            service.AddSpecificationAttribute(new SpecificationAttributeDto { Name = "Regions", SpecTemplateId = template.Id });
+            service.AddSpecificationAttribute(new SpecificationAttributeDto { Name = "Year", SpecTemplateId = template.Id, DesactivatedDate = DateTime.Now });
+            SpecificationInstanceDto Plain(bool include, string regions) => service.AddSpecificationInstance(new SpecificationInstanceDto
+            {
+                SpecTemplate = template, Include = include,
+                SpecInstanceAttributeValues = { new SpecificationInstanceAttributeValueDto { AttributeCode = "Regions", Value = regions } }
+            });
+            SpecificationInstanceDto Composed(SpecificationInstanceDto left, string connector, SpecificationInstanceDto right) =>
+                service.AddSpecificationInstance(new SpecificationInstanceDto { SpecComposed = true, SpecInstanceLeft = left, Connector = connector, SpecInstanceRight = right });
+            var include = Plain(true, "'N','S'");
+            var exclude = Plain(false, "'W'");
+            var instance = Composed(Composed(include, "OR", exclude), "AND", include);
+            return (service.AddSpecificationSelector(new SpecificationSelectorDto { SpecDomain = domain, SpecInstance = instance }), include, exclude);
+        }
 
         [Fact]
         public void DomainsAreStoredUpdatedAndDeactivated()
@@ -80,8 +100,42 @@ namespace Spec.Tests
             Assert.Contains("not stored", Assert.Throws<Exception>(() => service.UpdateSpecificationDomain(new SpecificationDomainDto { Id = 9 })).Message);
             Assert.Throws<Exception>(() => service.UpdateSpecificationTemplate(new SpecificationTemplateDto { Id = 9 }));
             Assert.Throws<Exception>(() => service.UpdateSpecificationAttribute(new SpecificationAttributeDto { Id = 9 }));
+            Assert.Throws<Exception>(() => service.UpdateSpecificationInstance(new SpecificationInstanceDto { Id = 9 }));
+            Assert.Throws<Exception>(() => service.UpdateSpecificationSelector(new SpecificationSelectorDto { Id = 9 }));
             Assert.False(service.DeactivateSpecificationDomain(new SpecificationDomainDto { Id = 9 }));
             Assert.False(service.DeactivateSpecificationTemplate(new SpecificationTemplateDto { Id = 9 }));
+        }
+    
+        [Fact]
+        public void NestedInstanceReadsBackWholeAndUpdateReplacesValues()
+        {
+            var service = NewService();
+            var (selector, include, exclude) = Store(service);
+            include.Include = false;
+            include.SpecInstanceAttributeValues = new List<SpecificationInstanceAttributeValueDto> { new SpecificationInstanceAttributeValueDto { AttributeCode = "Regions", Value = "'E'" } };
+            service.UpdateSpecificationInstance(include);
+
+            var read = NewService();
+            var outer = read.GetSpecificationInstance(selector.SpecInstance.Id);
+            Assert.Equal(("AND", "OR", include.Id), (outer.Connector, outer.SpecInstanceLeft.Connector, outer.SpecInstanceRight.Id));
+            var plain = outer.SpecInstanceLeft.SpecInstanceRight;
+            Assert.Equal((exclude.Id, (bool?)false, "'W'", 2), (plain.Id, plain.Include, plain.SpecInstanceAttributeValues.Single().Value, plain.SpecTemplate.SpecAttributes.Count));
+            Assert.Equal((bool?)false, outer.SpecInstanceRight.Include);
+            Assert.Equal("'E'", outer.SpecInstanceLeft.SpecInstanceLeft.SpecInstanceAttributeValues.Single().Value);
+            Assert.Equal(4, read.CountSpecificationInstance(null));
+        }
+
+        [Fact]
+        public void SelectorReadsBackWithDomainAndInstanceAndUpdates()
+        {
+            var (selector, _, exclude) = Store(NewService());
+            var read = NewService();
+            var stored = read.GetSpecificationSelector(selector.Id);
+            Assert.Equal(("D", "OR"), (stored.SpecDomain.Code, stored.SpecInstance.SpecInstanceLeft.Connector));
+            stored.SpecInstance = exclude;
+            read.UpdateSpecificationSelector(stored);
+            Assert.Equal("'W'", NewService().GetSpecificationSelector(selector.Id).SpecInstance.SpecInstanceAttributeValues.Single().Value);
+            Assert.Equal(1, read.CountSpecificationSelector(null));
         }
     }
 }
