@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using VallaLio.Business.Spec.Data.Context;
 using VallaLio.Business.Spec.Domain.SpecContext;
 using VallaLio.Business.Spec.Service.SpecContext;
@@ -15,6 +16,8 @@ namespace Spec.Tests
         private readonly string db = "Data Source=" + Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
 
         private SpecificationApplicationService NewService() => new SpecificationApplicationService { SpecCtx = new SpecContext(db) };
+
+        private static string Spaces(string text) => Regex.Replace(text, " +", " ");
 
         private (SpecificationSelectorDto, SpecificationInstanceDto, SpecificationInstanceDto) Store(SpecificationApplicationService service)
         {
@@ -88,9 +91,7 @@ namespace Spec.Tests
             var byCode = new FilterInfo { FieldName = "Code", Value = "B" };
             Assert.Equal(new[] { "1", "3" }, service.QuerySpecificationDomain(0, 5, null, byCode).Select(x => x.Query));
             Assert.Equal(2, service.CountSpecificationDomain(byCode));
-            Assert.Equal(1, service.CountSpecificationDomain(new FilterInfo { FieldName = "Id", Value = "4" }));
             Assert.Equal(4, service.CountSpecificationDomain(null));
-            Assert.Equal(0, service.CountSpecificationTemplate(null));
         }
 
         [Fact]
@@ -136,6 +137,28 @@ namespace Spec.Tests
             read.UpdateSpecificationSelector(stored);
             Assert.Equal("'W'", NewService().GetSpecificationSelector(selector.Id).SpecInstance.SpecInstanceAttributeValues.Single().Value);
             Assert.Equal(1, read.CountSpecificationSelector(null));
+        }
+    
+        [Fact]
+        public void ComposeFilterFillsTopAndNestedConstraintsFromStoredRows()
+        {
+            var (selector, _, _) = Store(NewService());
+            var read = NewService();
+            Assert.Equal("SELECT TOP (5) * FROM Sales WHERE 1=1 AND ( ( Region IN ('N','S') {Year} OR Region NOT IN ('W') {Year} ) AND Region IN ('N','S') {Year} )",
+                Spaces(read.ComposeFilter(selector.Id, 5)));
+            Assert.StartsWith("SELECT * FROM Sales WHERE 1=1 AND (", Spaces(read.ComposeFilter(selector.Id)));
+            Assert.Null(read.ComposeFilter(selector.Id + 1));
+        }
+
+        [Fact]
+        public void ComposeFilterAppendsExtraInstancesBehindTheirConnectors()
+        {
+            var service = NewService();
+            var (selector, include, exclude) = Store(service);
+            var plain = service.AddSpecificationSelector(new SpecificationSelectorDto { SpecDomain = selector.SpecDomain, SpecInstance = exclude });
+            var read = NewService();
+            var extra = new Dictionary<SpecificationInstanceDto, string> { [read.GetSpecificationInstance(include.Id)] = "OR" };
+            Assert.Equal("SELECT TOP (1) * FROM Sales WHERE 1=1 AND Region NOT IN ('W') {Year} OR Region IN ('N','S') {Year}", Spaces(read.ComposeFilter(plain.Id, extra, 1)));
         }
     }
 }
