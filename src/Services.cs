@@ -163,6 +163,8 @@ namespace VallaLio.Business.Spec.Domain.SpecContext
 
         private void Map(SpecificationInstance row, SpecificationInstanceDto info)
         {
+            // read before set: a reference never loaded does not count as changed when set to null
+            _ = (row.SpecTemplate, row.SpecInstanceLeft, row.SpecInstanceRight);
             row.SpecComposed = info.SpecComposed;
             row.Include = info.Include;
             row.Connector = info.Connector;
@@ -188,6 +190,7 @@ namespace VallaLio.Business.Spec.Domain.SpecContext
 
         private void Map(SpecificationSelector row, SpecificationSelectorDto info)
         {
+            _ = (row.SpecDomain, row.SpecInstance);
             row.SpecDomain = Find<SpecificationDomain>(info.SpecDomain?.Id);
             row.SpecInstance = Find<SpecificationInstance>(info.SpecInstance?.Id);
         }

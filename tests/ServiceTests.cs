@@ -137,6 +137,8 @@ namespace Spec.Tests
             read.UpdateSpecificationSelector(stored);
             Assert.Equal("'W'", NewService().GetSpecificationSelector(selector.Id).SpecInstance.SpecInstanceAttributeValues.Single().Value);
             Assert.Equal(1, read.CountSpecificationSelector(null));
+            NewService().UpdateSpecificationSelector(new SpecificationSelectorDto { Id = selector.Id, SpecDomain = stored.SpecDomain });
+            Assert.Null(NewService().GetSpecificationSelector(selector.Id).SpecInstance);
         }
     
         [Fact]
