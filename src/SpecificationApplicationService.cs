@@ -306,7 +306,7 @@ namespace VallaLio.Business.Spec.Service.SpecContext
 
                 if (selector.SpecInstance != null && selector.SpecInstance.SpecComposed)
                 {
-                    var constraint = ManagaSpecificationInstance(selector.SpecInstance);
+                    var constraint = ManageSpecificationInstance(selector.SpecInstance);
                     if (!string.IsNullOrWhiteSpace(constraint))
                     {
                         constraint = "(" + constraint + ")";
@@ -328,28 +328,28 @@ namespace VallaLio.Business.Spec.Service.SpecContext
             }
         }
 
-        private string ManagaSpecificationInstance(SpecificationInstanceDto specInstanceLeft, SpecificationInstanceDto specInstanceRight = null, string conector = null)
+        private string ManageSpecificationInstance(SpecificationInstanceDto specInstanceLeft, SpecificationInstanceDto specInstanceRight = null, string connector = null)
         {
             try
             {
                 var sb = new StringBuilder();
                 if (specInstanceLeft.SpecComposed && specInstanceLeft.SpecInstanceLeft.SpecComposed)
                 {
-                    sb.Append(" " + ManagaSpecificationInstance(specInstanceLeft.SpecInstanceLeft, null, null) + " ");
+                    sb.Append(" " + ManageSpecificationInstance(specInstanceLeft.SpecInstanceLeft, null, null) + " ");
                     sb.Append(" " + specInstanceLeft.Connector + " ");
-                    sb.Append(" " + ManagaSpecificationInstance(specInstanceLeft.SpecInstanceRight, null, null) + " ");
+                    sb.Append(" " + ManageSpecificationInstance(specInstanceLeft.SpecInstanceRight, null, null) + " ");
                 }
                 else
                 {
-                    if (specInstanceRight != null && conector != null)
+                    if (specInstanceRight != null && connector != null)
                     {
                         var left = ManageSpecificationTemplate(specInstanceLeft);
-                        var rigth = ManageSpecificationTemplate(specInstanceRight);
-                        return " " + left + " " + conector + " " + rigth + " ";
+                        var right = ManageSpecificationTemplate(specInstanceRight);
+                        return " " + left + " " + connector + " " + right + " ";
                     }
                     else if (specInstanceLeft.SpecInstanceLeft != null && specInstanceLeft.SpecInstanceRight != null && specInstanceLeft.Connector != null)
                     {
-                        sb.Append("( " + ManagaSpecificationInstance(specInstanceLeft.SpecInstanceLeft, specInstanceLeft.SpecInstanceRight, specInstanceLeft.Connector) + " )");
+                        sb.Append("( " + ManageSpecificationInstance(specInstanceLeft.SpecInstanceLeft, specInstanceLeft.SpecInstanceRight, specInstanceLeft.Connector) + " )");
                     }
                     else
                     {
@@ -370,7 +370,7 @@ namespace VallaLio.Business.Spec.Service.SpecContext
             {
                 if (specInstance.SpecComposed)
                 {
-                    var constraint = ManagaSpecificationInstance(specInstance);
+                    var constraint = ManageSpecificationInstance(specInstance);
                     if (!string.IsNullOrWhiteSpace(constraint))
                     {
                         constraint = "(" + constraint + ")";
