@@ -378,11 +378,10 @@ namespace VallaLio.Business.Spec.Service.SpecContext
                     return constraint;
                 }
                 var result = specInstance.Include.GetValueOrDefault() ? specInstance.SpecTemplate.Constraint.Replace("{INCLUDE}", " IN ") : specInstance.SpecTemplate.Constraint.Replace("{INCLUDE}", " NOT IN ");
-                foreach (var attributeValue in specInstance.SpecTemplate.SpecAttributes.Where(x => x.DesactivatedDate == null))
+                foreach (var attribute in specInstance.SpecTemplate.SpecAttributes.Where(x => x.DesactivatedDate == null))
                 {
-                    var attributeInstance = specInstance.SpecInstanceAttributeValues.First(a => a.AttributeCode.Equals(attributeValue.Name));
-                    var attributeValueInstance = attributeInstance.Value;
-                    result = result.Replace("{" + attributeValue.Name + "}", attributeValueInstance);
+                    var attributeValue = specInstance.SpecInstanceAttributeValues.First(a => a.AttributeCode.Equals(attribute.Name));
+                    result = result.Replace("{" + attribute.Name + "}", attributeValue.Value);
                 }
                 return result;
             }
