@@ -460,7 +460,6 @@ namespace VallaLio.Business.Spec.Service.SpecContext
         {
             try
             {
-                var specificationTemplateService = new SpecificationTemplateService(GetContext());
                 var sb = new StringBuilder();
                 sb.Append(ComposeFilter(selectorId,topLimit));
                 foreach (var spec in specificationsAndConnectorsList)
