@@ -9,7 +9,7 @@ namespace VallaLio.Business.Spec.Service.SpecContext
 {
     public class SpecificationApplicationService : ISpecificationApplicationService
     {
-        public Seed.NLayer.Data.IDataContext SpecCtx { get; set; }
+        public IDataContext SpecCtx { get; set; }
 
         public SpecificationDomainDto AddSpecificationDomain(SpecificationDomainDto specDomainInfo)
         {
@@ -475,7 +475,7 @@ namespace VallaLio.Business.Spec.Service.SpecContext
             }
         }
 
-        private VallaLio.Seed.NLayer.Data.IDataContext GetContext()
+        private IDataContext GetContext()
         {
             return SpecCtx ?? (SpecCtx = new VallaLio.Business.Spec.Data.Context.SpecContext());
         }
